@@ -16,6 +16,7 @@ public class ZenroVexTests : IDisposable {
     static readonly string Bin = Output.Substring(Output.LastIndexOf("/bin/") + 1);
     static readonly string Program = Path.Combine(Root, "src/Installers/Windows", Bin, "ZenroVex.exe");
     static readonly string Photoshop = Path.Combine(Root, "stubs/Photoshop", Bin, "Photoshop.exe");
+    static readonly Type Installer = Assembly.LoadFrom(Program).GetType("WindowsInstaller");
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     const string PluginID = "com.eldania.ai.workflow.ps";
     readonly string work = Path.Combine(Path.GetTempPath(), "zenrovex-" + Guid.NewGuid().ToString("N"));
@@ -38,8 +39,7 @@ public class ZenroVexTests : IDisposable {
 
     // Calls one of WindowsInstaller's own static methods, as Main would.
     static object Call(string method, params object[] arguments) {
-        Type installer = Assembly.LoadFrom(Program).GetType("WindowsInstaller");
-        try { return installer.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments); }
+        try { return Installer.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments); }
         catch (TargetInvocationException e) { throw e.InnerException; }
     }
 
